@@ -1,0 +1,15 @@
+using Android.Graphics.Drawables;
+using Android.Content;
+
+namespace JalmeRix.Droid.Other
+{
+    /// <summary>
+    /// Android stub: icon badge numbers are ignored.
+    /// </summary>
+    public class IconBadge : JalmeRix.Util.IIconBadge
+    {
+        public void SetIconBadgeNumber(int nr)
+        {
+        }
+    }
+}

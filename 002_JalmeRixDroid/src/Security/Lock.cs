@@ -1,0 +1,54 @@
+using Android.App;
+using Android.OS;
+using Android.Provider;
+using Android.Util;
+using JalmeRix.Security;
+
+namespace JalmeRix.Droid.Security
+{
+    /// <summary>
+    /// Android implementation for ILock.
+    /// </summary>
+    public class Lock : ILock
+    {
+        /// <summary>
+        /// Reports whether the device has a secure lock screen, using the newest API the OS level
+        /// offers.
+        /// </summary>
+        public bool IsPasscodeLocked()
+        {
+            KeyguardManager keyguardManager = (KeyguardManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.KeyguardService);
+
+            bool isKeyguardSecure = false;
+
+            // KeyguardManager.isDeviceSecure was added in M
+            if (!isKeyguardSecure && (int)Build.VERSION.SdkInt >= 23) // Build.VERSION_CODES.M
+            {
+                isKeyguardSecure = keyguardManager.IsDeviceSecure;
+            }
+
+            // KeyguardManager.isKeyguardSecure was added in JB (level 16)
+            if (!isKeyguardSecure && (int)Build.VERSION.SdkInt >= 16) //Build.VERSION_CODES.JELLY_BEAN
+            {
+                isKeyguardSecure = keyguardManager.IsKeyguardSecure;
+            }
+
+            // Below API 23, a set pattern auto-lock setting turns a secure keyguard result into
+            // false.
+            if ((int)Build.VERSION.SdkInt < 23)   //Build.VERSION_CODES.M)
+            {
+                string lockPatternEnable = "lock_pattern_autolock";
+
+                bool isLockPatternEnable = Settings.Secure.GetInt(Application.Context.ApplicationContext.ContentResolver, lockPatternEnable, 0) == 1;
+
+                if (isKeyguardSecure)
+                {
+                    if (isLockPatternEnable)
+                        isKeyguardSecure = false;
+                }
+            }
+
+            return isKeyguardSecure;
+        }
+    }
+}
