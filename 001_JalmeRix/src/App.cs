@@ -410,7 +410,7 @@ namespace JalmeRix
 						PsLog.Instance.WriteLine("Authenticate Result: " + result.ToString());
 
 						// Any result other than Success, including cancel, closes the app.
-						if (result != Auth.BiometricsAuthenticationStatus.Success)
+						if (result != Auth.BiometricsAuthenticationStatus.kAuthenticated)
 						{
 							DependencyService.Get<ICloseApplication>().CloseApplication();
 							return false;

@@ -433,7 +433,7 @@ namespace JalmeRix
 
                 var result = await DependencyService.Get<IBiometrics>().Authenticate();
 
-                if (result == BiometricsResultType.Success)
+                if (result == BiometricsAuthenticationStatus.kAuthenticated)
                 {
                     return true;
                 }

@@ -198,7 +198,7 @@ namespace JalmeRix
                         _ = MenuPages.TryAdd(id, np2);
                         break;
                     case PSPage.PSAbout:
-                        var np3 = new NavigationPage(new AboutPage());
+                        var np3 = new NavigationPage(new AppInfoPage());
                         np3.BarBackgroundColor = PSColor.Blue;
                         np3.BarTextColor = Color.White;
                         _ = MenuPages.TryAdd(id, np3);

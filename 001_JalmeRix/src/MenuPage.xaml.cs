@@ -86,7 +86,7 @@ namespace JalmeRix
 
         public void UpdateMenu()
         {
-            string version = ConfigurationStatic.Instance.AppSettings.Version;
+            int version = ConfigurationStatic.Instance.AppSettings.Version;
 
             if (!ConfigurationStatic.Instance.Login.Exist)
             {

@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace JalmeRix
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : ContentPage
     {
         private class SettingsModel

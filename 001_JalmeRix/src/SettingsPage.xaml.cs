@@ -1,6 +1,5 @@
 using JalmeRix.Auth;
 using JalmeRix.Config;
-using JalmeRix.Extensions;
 using JalmeRix.Service;
 using JalmeRix.Strings;
 using JalmeRix.Util;

@@ -96,8 +96,7 @@ namespace JalmeRix.Auth
                     TruncationOffset = 16;
                     AddChecksum = false;
                     CodeDigits = 6;
-                    var b32 = new Base32Encoder();
-                    Secret = b32.Decode(data);
+                    Secret = Base32ToBytes(data);
                 }
             }
             catch (Exception e)
@@ -334,8 +333,8 @@ namespace JalmeRix.Auth
                 // calculates time
                 HOTP hotp = new HOTP();
                 TimeBasedOathSettings settings = new TimeBasedOathSettings();
-                // With both step values at 30 the start moves 900 s; a time of 1,000,000 s then
-                // gives (1,000,000 − 900) / 30 = 33,303 steps.
+                // EpochTimestep steps of SecondsPerTimestep from 0001-01-01 reach RFC 6238's T0, the
+                // Unix epoch.
                 DateTime EpochStart = new DateTime(0, DateTimeKind.Utc).AddSeconds((double)(settings.EpochTimestep * settings.SecondsPerTimestep));
                 long nbOfSteps = (long)(whenUtc - EpochStart).TotalSeconds / (long)settings.SecondsPerTimestep;
                 return hotp.GenerateOTP(oath.Secret, nbOfSteps, oath.CodeDigits, oath.AddChecksum, oath.TruncationOffset);

@@ -17,7 +17,7 @@ namespace JalmeRix.Service
         /// expire is in minutes and bounds how old a cached fix may be; timeout is in seconds for a
         /// fresh fix. With expire 5, a cached fix taken at 10:00 UTC is refetched after 10:05.
         /// </summary>
-        public static async Task<(LocationReply, Location, string)> GetLocation(double expire, double timeout)
+        public static async Task<(LocationReply status, Location info, string status_message)> GetLocation(double expire, double timeout)
         {
             // Default reply if the fresh request returns null: Exception with no location and an
             // empty message, not a localized one.

@@ -18,7 +18,7 @@ namespace JalmeRix.Util
         /// Scans QR codes only. A cancelled scan or any error returns an empty string, so callers
         /// must treat "" as no result.
         /// </summary>
-        public static async Task<String> ScanQR(String msg)
+        public static async Task<String> ScanQR(String msg = "")
         {
             try
             {
@@ -70,7 +70,7 @@ namespace JalmeRix.Util
                 
                 // A host of "totp", in any letter case, gives a time-based token. Any other host
                 // gives a counter-based one.
-                return new OtpToken(label, queries.Get("secret"), url.DnsSafeHost.Equals("totp", StringComparison.OrdinalIgnoreCase) ? OathType.TIMEBASED : OathType.COUNTERBASED);
+                return new OtpToken(label, queries.Get("secret"), url.DnsSafeHost.Equals("totp", StringComparison.OrdinalIgnoreCase) ? OathType.TOTP : OathType.HOTP);
             }
             catch (Exception ex)
             {

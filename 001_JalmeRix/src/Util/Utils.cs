@@ -122,7 +122,7 @@ namespace JalmeRix.Util
             return post;
         }
 
-        public static async Task<Reply> RequestWithAuth(string command, string state, string token, string audit, int version, Location location)
+        public static async Task<Reply> RequestWithAuth(string command, string state, string token, string audit, int version, Location location = null)
         {
             var sw = new Stopwatch();
             sw.Start();

@@ -1,5 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using Xamarin.Forms.Xaml;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
@@ -488,7 +489,7 @@ namespace JalmeRix.View
 
                 var authenticationResult = await DependencyService.Get<IBiometrics>().Authenticate();
 
-                if (authenticationResult == BiometricReply.Success)
+                if (authenticationResult == BiometricsAuthenticationStatus.kAuthenticated)
                 {
                     return true;
                 }

@@ -1,0 +1,7 @@
+namespace JalmeRix.Security
+{
+    public interface ILock
+    {
+        bool IsPasscodeLocked();
+    }
+}

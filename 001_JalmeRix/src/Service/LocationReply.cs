@@ -1,0 +1,12 @@
+namespace JalmeRix.Service
+{
+    public enum LocationReply
+    {
+        OK,
+        IsMock,
+        Exception,
+        NotSupported,
+        Disabled,
+        NoPermission
+    }
+}
