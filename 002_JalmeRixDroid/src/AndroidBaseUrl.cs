@@ -1,5 +1,6 @@
 using JalmeRix.Util;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.AndroidBaseUrl))]
 namespace JalmeRix.Droid
 {
     /// <summary>

@@ -7,6 +7,7 @@ using JalmeRix.Auth;
 using JalmeRix.Config;
 using JalmeRix.Util;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.AndroidMDMHandler))]
 namespace JalmeRix.Droid
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using JalmeRix.Abstract;
 using JalmeRix.Auth;
 using JalmeRix.Config;
 using JalmeRix.Service;

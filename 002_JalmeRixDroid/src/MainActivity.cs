@@ -1,7 +1,9 @@
 using System;
 using PanCardView.Droid;
 using JalmeRix.Config;
+using JalmeRix.Droid.Constants;
 using JalmeRix.Droid.Other;
+using JalmeRix.Droid.Services;
 using Android;
 using Android.App;
 using Android.Content;
@@ -17,7 +19,7 @@ using Xamarin.Forms.Platform.Android;
 
 namespace JalmeRix.Droid
 {
-    [Activity(Label = "Login", Theme = "@style/MainTheme", Icon = "@drawable/icon", ScreenOrientation = ScreenOrientation.Portrait, ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
+    [Activity(Label = "Login", MainLauncher = true, Theme = "@style/MainTheme", Icon = "@drawable/icon", ScreenOrientation = ScreenOrientation.Portrait, ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
     public class MainActivity : FormsAppCompatActivity
     {
         internal static MainActivity Instance { get; private set; }
@@ -48,6 +50,13 @@ namespace JalmeRix.Droid
                 // Options
                 IsPlayServicesAvailable();
                 RequestAppPermissions();
+
+                // Background discover and push re-registration
+                var discoverJob = this.CreateJobBuilder<BackgroundJobService>((int)JobIds.Discover)
+                    .SetPeriodic(ConfigurationStatic.Instance.Login.DiscoverInterval * 60 * 1000L)
+                    .SetRequiredNetworkType(Android.App.Job.NetworkType.Any)
+                    .Build();
+                ((Android.App.Job.JobScheduler)GetSystemService(JobSchedulerService)).Schedule(discoverJob);
 
                 if (ConfigurationStatic.Instance.AppSettings.SecureWindow)
                 {

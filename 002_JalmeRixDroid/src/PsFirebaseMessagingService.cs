@@ -115,7 +115,7 @@ namespace JalmeRix.Droid
                         Message = Message,
                         Date = DateTime.Now
                     });
-                    ConfigurationStatic.Instance.Save(Config.ConfigKey.Messages);
+                    ConfigurationStatic.Instance.Save(Config.ConfigKey.Inbox);
                 }
             }
             catch (Exception Ex)

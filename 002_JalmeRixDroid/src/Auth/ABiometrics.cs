@@ -1,11 +1,10 @@
 using Android.App;
 using Android.Content;
-using Android.Hardware.Fingerprints;
 using Android.OS;
-using Android.Security.Keystore;
 using AndroidX.Core.Hardware.Fingerprint;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Auth.ABiometrics))]
 namespace JalmeRix.Droid.Auth
 {
     public class ABiometrics : JalmeRix.Auth.IBiometrics
@@ -55,9 +54,9 @@ namespace JalmeRix.Droid.Auth
         public JalmeRix.Util.BiometricsType BiometryType()
         {
             if (HasBiometrics())
-                return JalmeRix.Util.BiometricsType.kFingerPrint;
+                return JalmeRix.Util.BiometricsType.Fingerprint;
             else
-                return JalmeRix.Util.BiometricsType.kNone;
+                return JalmeRix.Util.BiometricsType.None;
         }
 
         public bool HasBiometrics()

@@ -1,5 +1,6 @@
 using Android.Content;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Other.AInfo))]
 namespace JalmeRix.Droid.Other
 {
     public class AInfo : JalmeRix.Util.IInfo

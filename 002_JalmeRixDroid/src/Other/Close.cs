@@ -1,5 +1,6 @@
 using Android.App;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Other.Close))]
 namespace JalmeRix.Droid.Other
 {
     public class Close : JalmeRix.Util.ICloseApplication

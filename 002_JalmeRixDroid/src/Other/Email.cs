@@ -2,6 +2,7 @@ using Android.Content;
 using Android.Net;
 using Java.IO;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Other.Email))]
 namespace JalmeRix.Droid.Other
 {
     public class Email : JalmeRix.Util.IEmail

@@ -1,6 +1,7 @@
 using Android.Graphics.Drawables;
 using Android.Content;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Other.IconBadge))]
 namespace JalmeRix.Droid.Other
 {
     /// <summary>

@@ -3,6 +3,7 @@ using Android.Content;
 using Android.Content.PM;
 using AndroidX.Core.Content;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Other.Storage))]
 namespace JalmeRix.Droid.Other
 {
     public class Storage : JalmeRix.Util.IStorage

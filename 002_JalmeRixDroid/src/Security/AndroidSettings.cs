@@ -2,6 +2,7 @@ using Android.Content;
 using Android.Net;
 using JalmeRix.Util;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Security.AndroidSettings))]
 namespace JalmeRix.Droid.Security
 {
     /// <summary>

@@ -1,9 +1,9 @@
 using Android.App;
 using Android.OS;
 using Android.Provider;
-using Android.Util;
 using JalmeRix.Security;
 
+[assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Security.Lock))]
 namespace JalmeRix.Droid.Security
 {
     /// <summary>
