@@ -29,7 +29,7 @@ namespace PanCardView
 
     public delegate void CardsViewItemDisappearingEventHandler(CardsView view, ItemDisappearingEventArgs args);
 
-    [ContentProperty(nameof(Children))]
+    [ContentProperty(nameof(Overlays))]
     public class CardsView : ContentView
     {
         public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(CardsView),
@@ -57,7 +57,7 @@ namespace PanCardView
         public bool IsVerticalSwipeEnabled { get; set; }
 
         /// <summary>Overlay controls such as the indicators; not drawn here.</summary>
-        public IList<Xamarin.Forms.View> Children { get; } = new List<Xamarin.Forms.View>();
+        public IList<Xamarin.Forms.View> Overlays { get; } = new List<Xamarin.Forms.View>();
 
         private void OnItemsSourceChanged(IList oldItems, IList newItems)
         {

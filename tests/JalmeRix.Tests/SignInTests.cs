@@ -1,0 +1,42 @@
+using Xunit;
+
+namespace JalmeRix.Tests
+{
+    public class SignInTests : PhoneTest
+    {
+        [Fact]
+        public void LoginQrCodeSetsTheAccountUpAndRegistersTheDevice()
+        {
+            StartServer();
+            Settings.FirebaseToken = "token-of-this-phone";
+            Start();
+            Phone.Do("camera " + Picture(Server.LoginUri("alice@jalmerix.test")));
+            Phone.Do("tap qrcode.png");
+
+            AssertShows("No account is set up.");
+            Phone.Do("tap No account is set up.");
+            AssertShows("Jalmerix Test Alice Example");
+            Phone.Do("menu");
+            AssertShows("Alice Example");
+            Assert.Equal("token-of-this-phone", Server["alice@jalmerix.test"].DeviceToken);
+        }
+
+        [Fact]
+        public void LoginRequestIsConfirmedOrDeclined()
+        {
+            StartServer();
+            ServerAccount("alice@jalmerix.test");
+            Start();
+
+            var first = Server.CreateRequest("alice@jalmerix.test", "Log in to the portal?");
+            AssertShows("Log in to the portal?");
+            Phone.Do("tap Confirm");
+            Assert.Equal("YES", AnswerFor(first.State)?.Command);
+
+            var second = Server.CreateRequest("alice@jalmerix.test", "Log in to the wiki?");
+            AssertShows("Log in to the wiki?");
+            Phone.Do("tap Decline");
+            Assert.Equal("NO", AnswerFor(second.State)?.Command);
+        }
+    }
+}
