@@ -210,7 +210,7 @@ namespace Phone
                     }
                     return;
                 case Button button:
-                    lines.Add($"[{button.Text}]");
+                    lines.Add(button.IsEnabled ? $"[{button.Text}]" : $"[{button.Text}] (disabled)");
                     if (button.IsEnabled) tappables.Add((button.Text, () => ((IButtonController)button).SendClicked()));
                     return;
                 case Entry entry:
