@@ -257,7 +257,7 @@ namespace Phone
                             var toggle = cell is ViewCell viewCell ? viewCell.View.Descendants().OfType<Switch>().FirstOrDefault() : null;
                             if (toggle != null)
                             {
-                                if (toggle.IsEnabled) tappables.Add((row, () => toggle.IsToggled = !toggle.IsToggled));
+                                tappables.Add((row, () => { if (toggle.IsEnabled) toggle.IsToggled = !toggle.IsToggled; }));
                             }
                             else
                             {
@@ -382,6 +382,7 @@ namespace Phone
 
         private static void Back()
         {
+            if (PhoneDevice.MailComposer != null) { PhoneDevice.MailComposer = null; return; }
             var main = FormsAppCompatActivity.Loaded.MainPage;
             if (main.Navigation.ModalStack.Count > 0) { main.Navigation.PopModalAsync(); return; }
             if (main is FlyoutPage flyout)
