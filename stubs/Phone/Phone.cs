@@ -152,7 +152,7 @@ namespace Phone
             }
             if (PhoneDevice.Alert is AlertArguments alert)
             {
-                lines.Add($"Alert: {alert.Title}: {alert.Message} [{alert.Accept}]" + (alert.Cancel != null ? $" [{alert.Cancel}]" : ""));
+                lines.Add($"Alert: {alert.Title}: {alert.Message} " + string.Join(" ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null).Select(b => $"[{b}]")));
                 pending.Add((alert.Accept ?? alert.Cancel, () => Answer(alert, alert.Accept != null)));
                 if (alert.Accept != null && alert.Cancel != null) pending.Add((alert.Cancel, () => Answer(alert, false)));
             }

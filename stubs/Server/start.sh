@@ -12,7 +12,7 @@ if [ ! -f "$here/certs/psdiscover.crt" ]; then
     -keyout "$here/certs/psdiscover.key" -out "$here/certs/psdiscover.crt" 2>/dev/null
 fi
 cp "$here/certs/psdiscover.crt" /usr/local/share/ca-certificates/psdiscover-jalmerix-test.crt
-update-ca-certificates >/dev/null
+update-ca-certificates --fresh >/dev/null 2>&1
 grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 [ "${1:-}" = "--setup-only" ] && exit 0
 exec dotnet run --project "$here" -- "${1:-$here/server.sample.json}"
