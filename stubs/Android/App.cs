@@ -73,8 +73,6 @@ namespace Android.App
 
         public Window Window { get; } = new Window();
 
-        public bool IsFinishing { get; private set; }
-
         protected virtual void OnCreate(Bundle savedInstanceState) { }
 
         protected virtual void OnStart() { }
@@ -94,7 +92,6 @@ namespace Android.App
 
         public void Finish()
         {
-            IsFinishing = true;
             lock (PhoneDevice.Activities) PhoneDevice.Activities.Remove(this);
         }
 
@@ -288,10 +285,7 @@ namespace Android.App.Job
 
         public abstract bool OnStopJob(JobParameters job);
 
-        /// <summary>Times the service has told the scheduler that a job is done.</summary>
-        public int Finished { get; private set; }
-
-        public void JobFinished(JobParameters job, bool wantsReschedule) => Finished++;
+        public void JobFinished(JobParameters job, bool wantsReschedule) { }
     }
 
     public class JobInfo
@@ -329,9 +323,6 @@ namespace Android.App.Job
 
         private static readonly Dictionary<int, (Timer timer, Action run)> Jobs = new Dictionary<int, (Timer, Action)>();
 
-        /// <summary>The services that ran, newest last.</summary>
-        public static readonly List<JobService> Ran = new List<JobService>();
-
         /// <summary>
         /// Runs the job's service after its minimum latency, and a periodic job again at its
         /// period; a job with the same id replaces the one pending.
@@ -343,12 +334,11 @@ namespace Android.App.Job
                 try
                 {
                     var service = (JobService)Activator.CreateInstance(job.Service);
-                    lock (Ran) Ran.Add(service);
                     service.OnStartJob(new JobParameters(job.Id, job.Extras));
                 }
                 catch (Exception e)
                 {
-                    PhoneDevice.Errors.Enqueue(e);
+                    Console.Error.WriteLine("job: " + e);
                 }
             }
 
@@ -375,7 +365,6 @@ namespace Android.App.Job
                 foreach (var job in Jobs.Values) job.timer.Dispose();
                 Jobs.Clear();
             }
-            lock (Ran) Ran.Clear();
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xamarin.Essentials;
 
 namespace Android
@@ -32,7 +33,6 @@ namespace Android
         public static Xamarin.Forms.Internals.AlertArguments Alert { get; set; }
         public static Xamarin.Forms.Internals.ActionSheetArguments ActionSheet { get; set; }
         public static readonly List<App.Activity> Activities = new List<App.Activity>();
-        public static readonly ConcurrentQueue<Exception> Errors = new ConcurrentQueue<Exception>();
 
         /// <summary>Runs on the main thread after each piece of work.</summary>
         public static Action Idle { get; set; }
@@ -73,30 +73,20 @@ namespace Android
             Queue.Add(action);
         }
 
-        /// <summary>Runs the action on the main thread and waits for it.</summary>
+        /// <summary>Runs the function on the main thread and waits for it.</summary>
         public static T Run<T>(Func<T> func)
         {
             if (IsMainThread) return func();
-            var done = new TaskCompletionSourceFor<T>();
+            var done = new TaskCompletionSource<T>();
             Post(() =>
             {
-                try { done.Result = func(); }
-                catch (Exception e) { done.Error = e; }
-                done.Event.Set();
+                try { done.SetResult(func()); }
+                catch (Exception e) { done.SetException(e); }
             });
-            done.Event.Wait();
-            if (done.Error != null) throw new AggregateException(done.Error);
-            return done.Result;
+            return done.Task.GetAwaiter().GetResult();
         }
 
         public static void Run(Action action) => Run(() => { action(); return 0; });
-
-        private class TaskCompletionSourceFor<T>
-        {
-            public readonly ManualResetEventSlim Event = new ManualResetEventSlim();
-            public T Result;
-            public Exception Error;
-        }
 
         private static void Loop()
         {
@@ -110,7 +100,6 @@ namespace Android
                 }
                 catch (Exception e)
                 {
-                    Errors.Enqueue(e);
                     Console.Error.WriteLine("main thread: " + e);
                 }
             }
@@ -137,7 +126,6 @@ namespace Android
             lock (Activities) Activities.Clear();
             Idle = null;
             App.Job.JobScheduler.CancelAllJobs();
-            while (Errors.TryDequeue(out _)) { }
         }
     }
 }

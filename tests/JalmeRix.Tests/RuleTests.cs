@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using JalmeRix.Config;
 using JalmeRix.Util;
 using Xunit;
@@ -31,14 +32,14 @@ namespace JalmeRix.Tests
         }
 
         [Fact]
-        public void InvalidOtpMovesToTheNextCounterAndTheStoredCounterNeverMovesBack()
+        public async Task InvalidOtpMovesToTheNextCounterAndTheStoredCounterNeverMovesBack()
         {
             StartServer();
             Server["alice@jalmerix.test"].Counter = 5;
             ServerAccount("alice@jalmerix.test");
             ConfigurationStatic.Instance.Login.OathToken.SaveCounter(0);
 
-            var reply = Utils.RequestWithAuth("INIT", "", "", "", 4).Result;
+            var reply = await Utils.RequestWithAuth("INIT", "", "", "", 4);
 
             Assert.Equal(4, reply.Code);
             Assert.Equal(6, Server["alice@jalmerix.test"].Counter);
