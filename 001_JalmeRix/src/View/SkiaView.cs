@@ -1,3 +1,4 @@
+using JalmeRix.Util;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
@@ -40,7 +41,7 @@ namespace JalmeRix.View
             float stroke = size / 8;
             var rect = new SKRect(stroke, stroke, size - stroke, size - stroke);
             float left = 360f * (30000 - Time % 30000) / 30000;
-            using (var paint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = stroke, IsAntialias = true, Color = SKColor.Parse("#0047bb") })
+            using (var paint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = stroke, IsAntialias = true, Color = SKColor.Parse(PSColor.Blue.ToHex()) })
             {
                 canvas.DrawArc(rect, -90, left, false, paint);
             }
