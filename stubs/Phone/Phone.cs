@@ -336,7 +336,6 @@ namespace Phone
                 case "resume": PhoneDevice.Run(() => MainActivity?.Resume()); break;
                 case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture))); break;
                 case "job": Android.App.Job.JobScheduler.RunNow(int.Parse(words[1])); break;
-                case "toasts": lock (PhoneDevice.Toasts) PhoneDevice.Toasts.Clear(); break;
                 default: throw new ArgumentException("unknown action: " + line);
             }
             Settle();
