@@ -300,7 +300,7 @@ namespace Server
                     bool known = session.User.Password != null;
                     if (known ? input != session.User.Password : input.Length < 4 || !session.User.Mobile.EndsWith(input))
                     {
-                        enrollments.TryRemove(sessionId, out _);
+                        session.Step = 0;
                         return EnrollReply(4, 0, null, known ? "Wrong password." : "Wrong mobile number digits.");
                     }
                     session.Code = RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
@@ -310,7 +310,7 @@ namespace Server
                 case 1:
                     if (input != session.Code)
                     {
-                        enrollments.TryRemove(sessionId, out _);
+                        session.Step = 0;
                         return EnrollReply(4, 0, null, "Wrong code.");
                     }
                     if (session.User.Password != null)
@@ -331,7 +331,7 @@ namespace Server
                 default:
                     if (input != session.NewPassword)
                     {
-                        enrollments.TryRemove(sessionId, out _);
+                        session.Step = 0;
                         return EnrollReply(4, 0, null, "The passwords do not match.");
                     }
                     session.User.Password = input;

@@ -17,6 +17,10 @@ namespace JalmeRix.Tests
             Phone.Do("tap Submit");
             AssertShows("Please fill in the field.");
 
+            // A refusal puts the session back at its first step, so the right digits go on.
+            Phone.Do("type \"Last digits of your mobile number\" 1111");
+            Phone.Do("tap Submit");
+            AssertShows("Wrong mobile number digits.");
             Phone.Do("type \"Last digits of your mobile number\" 5432");
             Phone.Do("tap Submit");
             AssertShows("<Code>");
