@@ -23,6 +23,9 @@ namespace Phone
         private static readonly Assembly App = Assembly.Load("JalmeRix.Droid");
         private readonly List<(string text, Action tap)> tappables = new List<(string, Action)>();
         private IList<MenuItem> contextMenu;
+        private static string opened;
+
+        static Phone() => DeviceSettings.Opened += what => opened = what;
 
         public PhoneSettings Settings { get; }
 
@@ -49,6 +52,7 @@ namespace Phone
             DeviceSettings.Granted.Clear();
             settings.Granted.ForEach(p => DeviceSettings.Granted.Add(p));
             DeviceSettings.ClipboardText = null;
+            opened = null;
             PhoneDevice.SdkInt = settings.Sdk;
             PhoneDevice.AndroidId = settings.AndroidId;
             PhoneDevice.SecureLock = settings.SecureLock;
@@ -178,6 +182,7 @@ namespace Phone
             {
                 lines.Add($"Mail: {mail.GetStringExtra(Android.Content.Intent.ExtraSubject)}: {mail.GetStringExtra(Android.Content.Intent.ExtraText)} (attached: {mail.Extras[Android.Content.Intent.ExtraStream]})");
             }
+            if (opened != null) lines.Add("Opened: " + opened);
             tappables.InsertRange(0, pending);
         }
 
@@ -203,11 +208,7 @@ namespace Phone
                     if (string.IsNullOrWhiteSpace(text)) return;
                     lines.Add(text);
                     if (tapped != null) tappables.Add((text, () => tapped.SendTapped(target)));
-                    foreach (var span in label.FormattedText?.Spans.Where(s => s.GestureRecognizers.Count > 0) ?? Enumerable.Empty<Span>())
-                    {
-                        var spanTap = (TapGestureRecognizer)span.GestureRecognizers[0];
-                        tappables.Add((span.Text, () => spanTap.SendTapped(label)));
-                    }
+                    Links(label);
                     return;
                 case Button button:
                     lines.Add(button.IsEnabled ? $"[{button.Text}]" : $"[{button.Text}] (disabled)");
@@ -243,6 +244,7 @@ namespace Phone
                         lines.Add("- " + row);
                         tappables.Add((row, () => list.NotifyRowTapped(index, cell)));
                         holdables.Add((row, cell));
+                        if (cell is ViewCell rowCell) rowCell.View.Descendants().OfType<Label>().ForEach(Links);
                     }
                     return;
                 case TableView table:
@@ -270,6 +272,16 @@ namespace Phone
             foreach (var child in ((IElementController)element).LogicalChildren.ToList())
             {
                 Show(child, lines, tap);
+            }
+        }
+
+        /// <summary>A label's tappable spans (links), tapped by their text.</summary>
+        private void Links(Label label)
+        {
+            foreach (var span in label.FormattedText?.Spans.Where(s => s.GestureRecognizers.Count > 0) ?? Enumerable.Empty<Span>())
+            {
+                var spanTap = (TapGestureRecognizer)span.GestureRecognizers[0];
+                tappables.Add((span.Text, () => spanTap.SendTapped(label)));
             }
         }
 
@@ -382,6 +394,7 @@ namespace Phone
         private static void Back()
         {
             if (PhoneDevice.MailComposer != null) { PhoneDevice.MailComposer = null; return; }
+            if (opened != null) { opened = null; return; }
             var main = FormsAppCompatActivity.Loaded.MainPage;
             if (main.Navigation.ModalStack.Count > 0) { main.Navigation.PopModalAsync(); return; }
             if (main is FlyoutPage flyout)

@@ -38,5 +38,23 @@ namespace JalmeRix.Tests
             Phone.Do("tap Decline");
             Assert.Equal("NO", AnswerFor(second.State)?.Command);
         }
+
+        [Fact]
+        public void ConfirmedRequestOpensItsThirdPartyUriAutomatically()
+        {
+            StartServer();
+            ServerAccount("alice@jalmerix.test");
+            Start();
+
+            var request = Server.CreateRequest("alice@jalmerix.test", "Log in to the shop?", new System.Collections.Generic.Dictionary<string, string>
+            {
+                ["thirdpartyuri"] = "https://shop.example/done",
+                ["thirdpartyredirect"] = "Automatic",
+            });
+            AssertShows("Log in to the shop?");
+            Phone.Do("tap Confirm");
+            Assert.Equal("YES", AnswerFor(request.State)?.Command);
+            AssertShows("Opened: https://shop.example/done");
+        }
     }
 }
