@@ -39,7 +39,16 @@ namespace ZXing.Mobile
                 var reader = new BarcodeReaderGeneric();
                 reader.Options.PossibleFormats = options?.PossibleFormats;
                 reader.AutoRotate = options?.AutoRotate ?? false;
-                return Task.FromResult(reader.Decode(source));
+                // One still picture is one frame. Where the finder patterns are not found in it
+                // (ZXing.Net misses them in about one code in fifty), the camera reads it again as
+                // a phone held close reads it: the code filling the frame.
+                var result = reader.Decode(source);
+                if (result == null)
+                {
+                    reader.Options.PureBarcode = true;
+                    result = reader.Decode(source);
+                }
+                return Task.FromResult(result);
             }
         }
     }
