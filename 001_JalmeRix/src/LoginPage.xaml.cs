@@ -120,6 +120,13 @@ namespace JalmeRix
 
                             Device.BeginInvokeOnMainThread(new Action(() =>
                             {
+                                // Checked again here, since the page may have gone before this
+                                // runs.
+                                if (id != CurrentRequestId)
+                                {
+                                    return;
+                                }
+
                                 if (reply.Code == 5)
                                 {
                                     DisplayAlert(PsStrings.TitleServerError, PsStrings.MessageServerError,
@@ -338,7 +345,7 @@ namespace JalmeRix
 
             canvas.Clear();
 
-            SkiaSharp.SKPaint paint =
+            using SkiaSharp.SKPaint paint =
                 new SkiaSharp.SKPaint();
             paint.Style =
                 SkiaSharp.SKPaintStyle.Fill;
@@ -391,6 +398,9 @@ namespace JalmeRix
             // biometrics or the request are pending.
             PendingView();
             var version = ConfigurationStatic.Instance.AppSettings.Version;
+            // The chain restarts under the id of the moment the button was tapped, so it ends if
+            // the page disappears meanwhile.
+            var id = CurrentRequestId;
 
             if ((await Authenticate()))
             {
@@ -401,8 +411,13 @@ namespace JalmeRix
 
                 // Short-circuit: LaunchThirdParty runs only when redirect is requested; polling
                 // restarts unless the app was launched.
-                if ((!redirect) || (!LaunchThirdParty()))
-                    OnStart(time, CurrentRequestId, version);
+                if ((!redirect) || (!await LaunchThirdParty()))
+                    OnStart(time, id, version);
+            }
+            else
+            {
+                // Polling shows the unanswered request again.
+                OnStart(time, id, version);
             }
         }
 
@@ -459,16 +474,13 @@ namespace JalmeRix
             await ((MainPage) Application.Current.MainPage).NavigateFromMenu(1);
         }
 
-        private bool LaunchThirdParty()
+        private async Task<bool> LaunchThirdParty()
         {
             try
             {
                 if (!string.IsNullOrEmpty(ThirdPartyUri))
                 {
-                    // OpenAsync is not awaited, so failures that occur asynchronously are not
-                    // caught here; only exceptions thrown synchronously, such as from a malformed
-                    // URI, reach the catch.
-                    Launcher.OpenAsync(new Uri(ThirdPartyUri));
+                    await Launcher.OpenAsync(new Uri(ThirdPartyUri));
                     return true;
                 }
             }

@@ -65,8 +65,8 @@ namespace JalmeRix
                     dataSource.Remove(msg);
                     ConfigurationStatic.Instance.Messages = dataSource;
 
-                    // The list is hidden when the last message goes, and nothing shown here makes
-                    // it visible again.
+                    // The list is hidden when the last message goes; Refresh shows it again when
+                    // new messages arrive.
                     if (dataSource.Count == 0)
                     {
                         NotificationList.IsVisible = false;
@@ -92,7 +92,7 @@ namespace JalmeRix
 
             canvas.Clear();
 
-            SKPaint paint = new SKPaint
+            using SKPaint paint = new SKPaint
             {
                 Style = SKPaintStyle.Fill,
                 Color = SKColor.Parse("dde1e9")
@@ -209,10 +209,11 @@ namespace JalmeRix
                     }
 
                     // Separators are only turned on when there are items; clearing all turns them
-                    // off again.
+                    // off again. The list, hidden when its last message was removed, shows again.
                     if (Items.Count > 0)
                     {
                         ((NotificationsPage)Page).NotificationList.SeparatorVisibility = SeparatorVisibility.Default;
+                        ((NotificationsPage)Page).NotificationList.IsVisible = true;
                     }
                 }
                 catch (Exception ex)

@@ -26,6 +26,7 @@ namespace JalmeRix.Droid
         public partial class Xml
         {
             public const int app_restrictions = 2131034112;
+            public const int file_paths = 2131034113;
         }
     }
 }

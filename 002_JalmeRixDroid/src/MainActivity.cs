@@ -65,8 +65,12 @@ namespace JalmeRix.Droid
 
                 Instance = this;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // A start that fails part-way stops here, as Android reports it, instead of
+                // running half set up.
+                JalmeRix.Service.PsLog.Instance.WriteLine("MainActivity - OnCreate - " + e.Message);
+                throw;
             }
         }
 

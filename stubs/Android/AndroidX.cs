@@ -1,5 +1,6 @@
 // Stand-in for the AndroidX, Play services, Firebase messaging and Java members that the head
-// calls: permissions from the phone's settings (a request grants), the fingerprint hardware and
+// calls: permissions from the phone's settings (a request grants), the file provider's content
+// URIs (from the manifest and its paths resource), the fingerprint hardware and
 // enrolment from the phone's settings, Play services always available, Firebase's messaging
 // service base and message, and Java's File and Class.
 using System;
@@ -15,6 +16,30 @@ namespace AndroidX.Core.Content
     {
         public static Permission CheckSelfPermission(Context context, string permission) =>
             PhoneDevice.IsGranted(permission) ? Permission.Granted : Permission.Denied;
+    }
+
+    /// <summary>
+    /// Content URIs for the app's files, under the roots of the paths resource that the manifest's
+    /// provider with that authority names (external-files-path roots only).
+    /// </summary>
+    public class FileProvider
+    {
+        public static Android.Net.Uri GetUriForFile(Context context, string authority, Java.IO.File file)
+        {
+            var provider = Context.Manifest.Descendants("provider").First(p => Context.Attribute(p, "authorities") == authority);
+            string paths = Context.Attribute(provider.Element("meta-data"), "resource").Substring("@xml/".Length) + ".xml";
+            var document = System.Xml.Linq.XDocument.Load(System.IO.Path.Combine(PhoneDevice.AppFolder, "Resources", "xml", paths));
+            foreach (var root in document.Root.Elements("external-files-path"))
+            {
+                string folder = System.IO.Path.GetFullPath(System.IO.Path.Combine(context.GetExternalFilesDir(null).AbsolutePath, (string)root.Attribute("path")));
+                string relative = System.IO.Path.GetRelativePath(folder, file.AbsolutePath);
+                if (!relative.StartsWith(".."))
+                {
+                    return Android.Net.Uri.Parse($"content://{authority}/{(string)root.Attribute("name")}/{relative.Replace(System.IO.Path.DirectorySeparatorChar, '/')}");
+                }
+            }
+            throw new ArgumentException("Failed to find configured root that contains " + file.AbsolutePath);
+        }
     }
 }
 
@@ -85,7 +110,6 @@ namespace Java.IO
 
         public string AbsolutePath { get; }
 
-        public bool SetReadable(bool readable, bool ownerOnly) => true;
     }
 }
 

@@ -86,7 +86,8 @@ namespace Android.Provider
 
             public static string GetString(Android.Content.ContentResolver resolver, string name) => name == AndroidId ? PhoneDevice.AndroidId : null;
 
-            public static int GetInt(Android.Content.ContentResolver resolver, string name, int defaultValue) => defaultValue;
+            public static int GetInt(Android.Content.ContentResolver resolver, string name, int defaultValue) =>
+                name == "lock_pattern_autolock" ? (PhoneDevice.LockPattern ? 1 : 0) : defaultValue;
         }
     }
 }
@@ -102,8 +103,6 @@ namespace Android.Net
         public string Scheme => uri.Scheme;
 
         public static Uri Parse(string text) => new Uri(new System.Uri(text));
-
-        public static Uri FromFile(Java.IO.File file) => new Uri(new System.Uri(file.AbsolutePath));
 
         public override string ToString() => uri.OriginalString;
     }

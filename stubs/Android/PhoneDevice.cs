@@ -16,6 +16,8 @@ namespace Android
         // Settings
         public static int SdkInt { get; set; } = 30;
         public static bool SecureLock { get; set; } = true;
+        /// <summary>The lock pattern setting (lock_pattern_autolock) that devices below API 23 keep.</summary>
+        public static bool LockPattern { get; set; }
         public static bool FingerprintHardware { get; set; } = true;
         public static bool FingerprintEnrolled { get; set; } = true;
         public static string AndroidId { get; set; } = "0123456789abcdef";

@@ -56,6 +56,7 @@ namespace Phone
             PhoneDevice.SdkInt = settings.Sdk;
             PhoneDevice.AndroidId = settings.AndroidId;
             PhoneDevice.SecureLock = settings.SecureLock;
+            PhoneDevice.LockPattern = settings.LockPattern;
             PhoneDevice.FingerprintHardware = settings.FingerprintHardware;
             PhoneDevice.FingerprintEnrolled = settings.FingerprintEnrolled;
             PhoneDevice.ManagedConfiguration = settings.Mdm;

@@ -17,6 +17,7 @@ namespace Phone
         public int Sdk { get; set; } = 30;
         public string AndroidId { get; set; } = "9774d56d682e549c";
         public bool SecureLock { get; set; } = true;
+        public bool LockPattern { get; set; }
         public bool FingerprintHardware { get; set; } = true;
         public bool FingerprintEnrolled { get; set; } = true;
         public double[] Location { get; set; } = { 52.3702, 4.8952 };
@@ -46,6 +47,7 @@ namespace Phone
                     case "sdk": settings.Sdk = int.Parse(value); break;
                     case "android_id": settings.AndroidId = value; break;
                     case "secure_lock": settings.SecureLock = bool.Parse(value); break;
+                    case "lock_pattern": settings.LockPattern = bool.Parse(value); break;
                     case "fingerprint_hardware": settings.FingerprintHardware = bool.Parse(value); break;
                     case "fingerprint_enrolled": settings.FingerprintEnrolled = bool.Parse(value); break;
                     case "location": settings.Location = value.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray(); break;

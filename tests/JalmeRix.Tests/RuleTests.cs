@@ -69,6 +69,12 @@ namespace JalmeRix.Tests
             Assert.Empty(ConfigurationStatic.Instance.Authenticators);
             Assert.Empty(ConfigurationStatic.Instance.Messages);
             AssertShows("== Account ==");
+
+            // An unreadable token list leaves an empty one that takes new tokens.
+            Xamarin.Essentials.SecureStorage.SetAsync("Authenticators", "[{").Wait();
+            Start();
+            Phone.Do("link otpauth://totp/Example:carol?secret=JBSWY3DPEHPK3PXP");
+            Assert.Single(ConfigurationStatic.Instance.Authenticators);
         }
 
         [Fact]

@@ -35,6 +35,7 @@ namespace JalmeRix.Tests
             Phone.Do("back");
             Phone.Do("tap Send log");
             AssertShows("Mail: Debug log");
+            AssertShows("(attached: content://com.jalmerix.droid.fileprovider/log/log.txt)");
             Phone.Do("back");
             Assert.Contains("Command: DISCOVER", File.ReadAllText(Path.Combine(Settings.DataFolder, "external", "log.txt")));
 

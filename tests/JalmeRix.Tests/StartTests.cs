@@ -21,6 +21,14 @@ namespace JalmeRix.Tests
             AssertShows("Alert: Security policy");
             Phone.Do("tap OK");
             AssertShows("(the app is closed)");
+
+            // Below API 23 a set lock pattern is a secure lock screen.
+            Settings.SecureLock = true;
+            Settings.LockPattern = true;
+            Settings.Sdk = 22;
+            Start();
+            AssertShows("No login request");
+            Assert.DoesNotContain("Security policy", Phone.Screen());
         }
 
         [Fact]

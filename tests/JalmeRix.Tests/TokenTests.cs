@@ -56,7 +56,7 @@ namespace JalmeRix.Tests
             // The server's own token gives its next code on tap, and the code is copied. Saving
             // the list reads AllowNewOtp too, which holds the next code back for five seconds.
             Phone.Do("wait 6");
-            Phone.Do("tap \"----  ----\"");
+            Phone.Do("tap \"---- ----\"");
             byte[] secret = new byte[20];
             Encoding.ASCII.GetBytes("A1B2C3D4").CopyTo(secret, 0);
             string expected = new HOTP().GenerateOTP(secret, 123456790, 8, false, 16);

@@ -14,7 +14,7 @@ namespace JalmeRix.Auth
         public OtpToken()
         {
             Type = OathType.HOTP;
-            Otp = "---- ----";
+            Otp = "--------";
         }
 
         public OtpToken(string title, string secret, OathType type)
@@ -22,7 +22,7 @@ namespace JalmeRix.Auth
             Type = type;
             Title = title;
             OathSettings = new OATHSettings(secret, Type);
-            Otp = "---- ----";
+            Otp = "--------";
         }
 
         public string Title
@@ -94,11 +94,11 @@ namespace JalmeRix.Auth
             // Needs OathSettings set, which the parameterless constructor never does.
             if (OathSettings.CodeDigits == 6)
             {
-                Otp = "--- ---";
+                Otp = "------";
             }
             else
             {
-                Otp = "---- ----";
+                Otp = "--------";
             }
         }
 

@@ -15,8 +15,8 @@ using System.Text;
 namespace JalmeRix.Config
 {
     /// <summary>
-    /// Loads login, authenticators and inbox from storage when built; any failure leaves the
-    /// remaining properties null.
+    /// Loads login, authenticators and inbox from storage when built; a failure is logged and
+    /// leaves the lists that were not read empty, never null.
     /// </summary>
     public class Configuration
     {
@@ -67,7 +67,14 @@ namespace JalmeRix.Config
 
                 DeviceInfo = new DeviceInformation();
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                // The log is null while PsLog itself is being built, since it reads this class.
+                PsLog.Instance?.WriteLine("Configuration - " + e.Message);
+                _authenticators = _authenticators ?? new ObservableCollection<OtpToken>();
+                _inbox = _inbox ?? new ObservableCollection<NotificationMessage>();
+                DeviceInfo = DeviceInfo ?? new DeviceInformation();
+            }
         }
 
         #region properties
@@ -83,10 +90,12 @@ namespace JalmeRix.Config
             // see it emptied and not refilled.
             set
             {
-                // Throws if value is null, since the copy constructor rejects null, and that
-                // happens after the old list is cleared.
+                // The copy is taken before the old list is cleared, so assigning the stored
+                // collection itself keeps its messages; a null value throws before anything is
+                // cleared, since the copy constructor rejects null.
+                var inbox = new ObservableCollection<NotificationMessage>(value);
                 _inbox.Clear();
-                _inbox = new ObservableCollection<NotificationMessage>(value);
+                _inbox = inbox;
                 Save(ConfigKey.Inbox);
             }
         }
@@ -103,8 +112,11 @@ namespace JalmeRix.Config
             }
             set
             {
+                // Copied before the old list is cleared, so the stored collection itself can be
+                // assigned back.
+                var authenticators = new ObservableCollection<OtpToken>(value);
                 _authenticators.Clear();
-                _authenticators = new ObservableCollection<OtpToken>(value);
+                _authenticators = authenticators;
                 Save(ConfigKey.Authenticator);
             }
         }

@@ -106,10 +106,10 @@ namespace JalmeRix.Legacy
                 {
                     if (key.Type != OathType.TOTP) continue;
                     var now = DateTime.UtcNow;
-                    // A time-based code is recalculated on the first pass, at the 0 and 30 second
-                    // marks of each minute, and whenever the current value contains a dash; on
-                    // other ticks only the elapsed time changes.
-                    if (calculate || now.Second == 0 || now.Second == 30 || key.Otp.Contains("-"))
+                    // A time-based code is recalculated on the first pass, whenever this tick falls
+                    // in another half of the minute than the last one, and whenever the current
+                    // value contains a dash; on other ticks only the elapsed time changes.
+                    if (calculate || now.Second / 30 != key.Time / 30000 || key.Otp.Contains("-"))
                     {
                         key.Otp = OATHUtilities.CalculateTimeOATH(key.OathSettings, now);
                     }
@@ -189,7 +189,7 @@ namespace JalmeRix.Legacy
         {
             var canvas = e.Surface.Canvas;
             canvas.Clear();
-            var paint = new SKPaint
+            using var paint = new SKPaint
             {
                 Style = SKPaintStyle.Fill,
                 Color = SKColor.Parse("dde1e9")

@@ -95,10 +95,12 @@ namespace JalmeRix.Util
 
         public static async Task<Boolean> QrLogin(System.Collections.Specialized.NameValueCollection queries)
         {
+            var previous = ConfigurationStatic.Instance.Login;
+            var previousVersion = ConfigurationStatic.Instance.AppSettings.Version;
             try
             {
                 // Replaces the stored login before the server has confirmed it. Every failure path
-                // below calls RemoveAll to undo this.
+                // below calls RemoveAll to undo this and puts an existing earlier login back.
                 ConfigurationStatic.Instance.Login = new LoginConfiguration()
                 {
                     Username = queries.Get("u"),
@@ -132,11 +134,12 @@ namespace JalmeRix.Util
                 var getConfig = await Utils.GetConfiguration(version, true);
                 PsLog.Instance.AppendLine($"QrScan - Get configuration result: {getConfig}");
 
-                // If fetching the configuration fails or leaves no login, the whole login is
-                // dropped. Any token added above stays.
+                // If fetching the configuration fails or leaves no login, the new login is
+                // dropped and an earlier one restored. Any token added above stays.
                 if (!getConfig || !ConfigurationStatic.Instance.Login.Exist)
                 {
                     ConfigurationStatic.Instance.Login.RemoveAll();
+                    Restore(previous, previousVersion);
                     return false;
                 }
 
@@ -158,9 +161,26 @@ namespace JalmeRix.Util
             {
                 PsLog.Instance.AppendLine("QRScanner - QrLogin - " + ex.Message);
                 ConfigurationStatic.Instance.Login.RemoveAll();
+                Restore(previous, previousVersion);
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Saves an earlier, existing login again in full, with its version, after a failed set-up
+        /// has removed the stored one.
+        /// </summary>
+        private static void Restore(LoginConfiguration previous, int version)
+        {
+            if (previous.Exist)
+            {
+                var login = new LoginConfiguration();
+                login.Update(previous);
+                login.Save(true);
+                ConfigurationStatic.Instance.Login = login;
+                ConfigurationStatic.Instance.AppSettings.Version = version;
+            }
         }
     }
 }

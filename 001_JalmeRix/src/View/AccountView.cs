@@ -143,8 +143,9 @@ namespace JalmeRix.View
             }
             catch (Exception ex)
             {
-                // Errors here are only logged with no alert; the indicator is still hidden below.
+                // The indicator is still hidden below.
                 PsLog.Instance.WriteLine("Enroll - " + ex.Message);
+                await Application.Current.MainPage.DisplayAlert(PsStrings.TitleServerError, PsStrings.MessageServerError, PsStrings.OK);
             }
             loading.IsRunning = false;
             loading.IsVisible = false;

@@ -112,10 +112,11 @@ namespace JalmeRix.View
                     if (otp.Type == OathType.TOTP)
                     {
                         DateTime utc = DateTime.UtcNow;
-                        // A new code is computed only on the first pass, at the start of each
-                        // 30-second window (second 0 or 30), or while the displayed code still
-                        // contains "-"; every other tick only advances the countdown.
-                        if (calculate || utc.Second == 0 || utc.Second == 30 || otp.Otp.Contains("-"))
+                        // A new code is computed only on the first pass, when this tick falls in
+                        // another 30-second half of the minute than the last one (so a late tick
+                        // still renews it), or while the displayed code still contains "-"; every
+                        // other tick only advances the countdown.
+                        if (calculate || utc.Second / 30 != otp.Time / 30000 || otp.Otp.Contains("-"))
                         {
                             otp.Otp = OATHUtilities.CalculateTimeOATH(otp.OathSettings, utc);
                         }

@@ -245,6 +245,7 @@ namespace JalmeRix.View
             catch (Exception ex)
             {
                 PsLog.Instance.AppendLine("Enroll Submit Exception: "+ex.Message);
+                ReplyMessage.Text = "Server error.";
             }
             // This tail runs after every path except a validation return or a transport error, and
             // it always stops the loading indicator.

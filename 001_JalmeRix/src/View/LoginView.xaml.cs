@@ -5,6 +5,7 @@ using System;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using System.Diagnostics;
+using System.Globalization;
 using JalmeRix.Crypto;
 using JalmeRix.Security;
 using JalmeRix.Service;
@@ -126,6 +127,11 @@ namespace JalmeRix.View
 
                             Device.BeginInvokeOnMainThread(async () =>
                             {
+                                if (id != CurrentRequestId)
+                                {
+                                    return;
+                                }
+
                                 if (reply.Code == (int)ConnectorReply.Timeout)
                                 {
                                     OnStart(TimeSpan.FromSeconds(ConfigurationStatic.Instance.Login.Polling), id, version);
@@ -160,11 +166,11 @@ namespace JalmeRix.View
                                             if (prop.Key == "gps")
                                                 LocationEnabled = prop.Value == "1";
 
-                                            if (prop.Key == "gps_expire")
-                                                double.TryParse(prop.Value, out LocationExpire);
+                                            if (prop.Key == "gps_expire" && double.TryParse(prop.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double expire))
+                                                LocationExpire = expire;
 
-                                            if (prop.Key == "gps_timeout")
-                                                double.TryParse(prop.Value, out LocationTimeout);
+                                            if (prop.Key == "gps_timeout" && double.TryParse(prop.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double timeout))
+                                                LocationTimeout = timeout;
                                        }
                                     }
                                     LoginState(reply.Message);
@@ -382,7 +388,7 @@ namespace JalmeRix.View
             btnYes.IsVisible = show;
             btnYes.IsEnabled = show;
             btnNo.IsVisible = show;
-            btnYes.IsEnabled = show;
+            btnNo.IsEnabled = show;
         }
 
         void ButtonRedirect(bool show)
@@ -445,9 +451,12 @@ namespace JalmeRix.View
             DependencyService.Get<IIconBadge>().SetIconBadgeNumber(0);
 
             var version = ConfigurationStatic.Instance.AppSettings.Version;
+            var id = CurrentRequestId;
 
             if (!await Authenticate())
             {
+                // Polling shows the unanswered request again.
+                OnStart(TimeSpan.FromSeconds(time), id, version);
                 return;
             }
 
@@ -456,13 +465,13 @@ namespace JalmeRix.View
 
             if (redirect)
             {
-                if (LaunchThirdParty())
+                if (await LaunchThirdParty())
                 {
                     return;
                 }
             }
 
-            OnStart(TimeSpan.FromSeconds(time), CurrentRequestId, version);
+            OnStart(TimeSpan.FromSeconds(time), id, version);
         }
 
         async Task<bool> Authenticate()
@@ -501,13 +510,13 @@ namespace JalmeRix.View
             return true;
         }
 
-        bool LaunchThirdParty()
+        async Task<bool> LaunchThirdParty()
         {
             try
             {
                 if (!string.IsNullOrEmpty(ThirdPartyUri))
                 {
-                    Launcher.OpenAsync(new Uri(ThirdPartyUri));
+                    await Launcher.OpenAsync(new Uri(ThirdPartyUri));
                     return true;
                 }
             }

@@ -50,6 +50,9 @@ namespace JalmeRix.View
             catch (Exception ex)
             {
                 PsLog.Instance.AppendLine("Settings - Push_Tapped - " + ex.Message);
+                this.loading.IsRunning = this.loading.IsVisible = this.resyncLabel.IsVisible = false;
+                this.testLabel.IsVisible = true;
+                this.testLabel.Text = PsStrings.LabelReSyncFailed;
             }
 
             // Result stays false when registration throws, so the counter is also restored on an

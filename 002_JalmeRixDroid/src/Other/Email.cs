@@ -40,10 +40,11 @@ namespace JalmeRix.Droid.Other
         public void Send(string filename)
         {
             File f = new File(filename);
-            // Readable by all, so the mail app receiving the file URI can open it.
-            f.SetReadable(true, false);
-            var contentUri = Android.Net.Uri.FromFile(f);
+            // The file stays private; the mail app reads it through the provider's content URI,
+            // with the read grant below.
+            var contentUri = AndroidX.Core.Content.FileProvider.GetUriForFile(MainActivity.Instance, MainActivity.Instance.PackageName + ".fileprovider", f);
             Intent emailIntent = new Intent(Intent.ActionSend);
+            emailIntent.AddFlags(ActivityFlags.GrantReadUriPermission);
             emailIntent.PutExtra(Intent.ExtraSubject, Strings.PsStrings.MailSubject);
             emailIntent.PutExtra(Intent.ExtraText, Strings.PsStrings.MailMessage);
             emailIntent.PutExtra(Intent.ExtraStream, contentUri);

@@ -33,18 +33,17 @@ namespace JalmeRix.Droid.Security
                 isKeyguardSecure = keyguardManager.IsKeyguardSecure;
             }
 
-            // Below API 23, a set pattern auto-lock setting turns a secure keyguard result into
-            // false.
+            // Below API 23, a set lock pattern also counts as a secure lock screen.
             if ((int)Build.VERSION.SdkInt < 23)   //Build.VERSION_CODES.M)
             {
                 string lockPatternEnable = "lock_pattern_autolock";
 
                 bool isLockPatternEnable = Settings.Secure.GetInt(Application.Context.ApplicationContext.ContentResolver, lockPatternEnable, 0) == 1;
 
-                if (isKeyguardSecure)
+                if (!isKeyguardSecure)
                 {
                     if (isLockPatternEnable)
-                        isKeyguardSecure = false;
+                        isKeyguardSecure = true;
                 }
             }
 

@@ -16,12 +16,12 @@ namespace JalmeRix.Droid.Services
             {
                 PsLog.Instance.AppendLine($"Start background job.");
 
-                // Without a stored login there is nothing to refresh, so the job ends here without
-                // calling JobFinished.
+                // Without a stored login there is nothing to refresh, so the job ends here.
                 if (!JalmeRix.Config.ConfigurationStatic.Instance.Login.Exist)
                 {
                     PsLog.Instance.AppendLine($"Application not configured, background job is ignored.");
                     PsLog.Instance.Flush();
+                    JobFinished(job, false);
                     return;
                 }
 
