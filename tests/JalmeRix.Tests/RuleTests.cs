@@ -71,7 +71,7 @@ namespace JalmeRix.Tests
             AssertShows("== Account ==");
 
             // An unreadable token list leaves an empty one that takes new tokens.
-            Xamarin.Essentials.SecureStorage.SetAsync("Authenticators", "[{").Wait();
+            ConfigurationStatic.Set("Authenticators", "[{");
             Start();
             Phone.Do("link otpauth://totp/Example:carol?secret=JBSWY3DPEHPK3PXP");
             Assert.Single(ConfigurationStatic.Instance.Authenticators);
