@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using JalmeRix.Auth;
 using JalmeRix.Config;
 using JalmeRix.Crypto;
+using JalmeRix.DataConnector;
 using JalmeRix.Service;
 using JalmeRix.Strings;
 using JalmeRix.Util;
@@ -127,7 +128,7 @@ namespace JalmeRix
                                     return;
                                 }
 
-                                if (reply.Code == 5)
+                                if (reply.Code == (int)ConnectorReply.Error)
                                 {
                                     DisplayAlert(PsStrings.TitleServerError, PsStrings.MessageServerError,
                                         PsStrings.OK);
@@ -157,9 +158,9 @@ namespace JalmeRix
                                     return;
                                 }
 
-                                // Code 2 carries a request to show. Expire is pushed forward so a
-                                // header tap does not restart polling while the user is deciding.
-                                if (reply.Code == 2)
+                                // A new challenge carries a request to show. Expire is pushed forward
+                                // so a header tap does not restart polling while the user is deciding.
+                                if (reply.Code == (int)ConnectorReply.NewChallenge)
                                 {
                                     Expire = DateTime.UtcNow.AddSeconds(ConfigurationStatic.Instance.Login.Timeout);
 
@@ -169,9 +170,7 @@ namespace JalmeRix
                                     // earlier request.
                                     if (reply.Properties != null)
                                     {
-                                        var items = reply.Properties;
-
-                                        foreach (var item in items)
+                                        foreach (var item in reply.Properties)
                                         {
                                             if (item.Key == "thirdpartyuri")
                                                 ThirdPartyUri = item.Value;
@@ -190,9 +189,9 @@ namespace JalmeRix
                                     // refers to the request that was shown.
                                     State = reply.State;
                                 }
-                                else if (reply.Code == 4)
+                                else if (reply.Code == (int)ConnectorReply.Timeout)
                                 {
-                                    // Code 4 keeps polling at the configured interval; any other
+                                    // A timeout keeps polling at the configured interval; any other
                                     // code ends the chain with the view left pending.
                                     OnStart(ConfigurationStatic.Instance.Login.Polling, id, version);
                                 }
@@ -469,9 +468,9 @@ namespace JalmeRix
 
         private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
-            // The dot strip switches to menu entry 1; this assumes MainPage is the application's
-            // main page.
-            await ((MainPage) Application.Current.MainPage).NavigateFromMenu(1);
+            // The dot strip switches to the authenticator page; this assumes MainPage is the
+            // application's main page.
+            await ((MainPage) Application.Current.MainPage).NavigateFromMenu(PSPage.PSAuthenticator);
         }
 
         private async Task<bool> LaunchThirdParty()

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using JalmeRix.Model;
 using JalmeRix.Service;
+using JalmeRix.Util;
 using JalmeRix.Config;
 using System.ComponentModel;
 using Xamarin.Forms;
@@ -106,21 +107,19 @@ namespace JalmeRix
             paint.Style = SKPaintStyle.Fill;
             paint.Color = SKColor.Parse("dde1e9");
 
-            info = e.Info;
             canvas.DrawCircle(info.Width / 2, info.Height/2, 10, paint);
 
             paint.Style = SKPaintStyle.Fill;
             paint.Color = SKColor.Parse("0047BB");
 
-            info = e.Info;
             canvas.DrawCircle(info.Width / 2 + 35, info.Height/2, 10, paint);
         }
 
         async void TapGestureRecognizer_Tapped(System.Object sender, System.EventArgs e)
         {
-            // Assumes the application's main page is a MainPage; menu index 0 leads back to the
-            // main menu.
-            await ((MainPage)Application.Current.MainPage).NavigateFromMenu(0);
+            // Assumes the application's main page is a MainPage; the dot strip leads back to the
+            // login page.
+            await ((MainPage)Application.Current.MainPage).NavigateFromMenu(PSPage.PSLogin);
         }
 
 

@@ -102,21 +102,21 @@ namespace JalmeRix.Legacy
         {
             try
             {
-                foreach (var key in ((TokenViewModel) BindingContext).Items)
+                foreach (var token in ((TokenViewModel) BindingContext).Items)
                 {
-                    if (key.Type != OathType.TOTP) continue;
+                    if (token.Type != OathType.TOTP) continue;
                     var now = DateTime.UtcNow;
                     // A time-based code is recalculated on the first pass, whenever this tick falls
                     // in another half of the minute than the last one, and whenever the current
                     // value contains a dash; on other ticks only the elapsed time changes.
-                    if (calculate || now.Second / 30 != key.Time / 30000 || key.Otp.Contains("-"))
+                    if (calculate || now.Second / 30 != token.Time / 30000 || token.Otp.Contains("-"))
                     {
-                        key.Otp = OATHUtilities.CalculateTimeOATH(key.OathSettings, now);
+                        token.Otp = OATHUtilities.CalculateTimeOATH(token.OathSettings, now);
                     }
 
                     // Milliseconds into the current minute, from 0 to 59999; at 12:00:45.250 this
                     // is 45250.
-                    key.Time = now.Second * 1000 + now.Millisecond;
+                    token.Time = now.Second * 1000 + now.Millisecond;
                 }
             }
             catch (Exception e)
@@ -157,8 +157,8 @@ namespace JalmeRix.Legacy
             try
             {
                 otpList.SelectedItem = null;
-                var x = (OtpToken) ((ViewCell) sender).BindingContext;
-                if (x == null)
+                var token = (OtpToken) ((ViewCell) sender).BindingContext;
+                if (token == null)
                 {
                     return;
                 }
@@ -166,17 +166,17 @@ namespace JalmeRix.Legacy
                 // Counter-based tokens get a new code before copying, but only when the token
                 // allows it; the configuration is written back so the stored state includes the
                 // new code.
-                if (x.Type == OathType.HOTP || x.Type == OathType.BRIROTRO)
+                if (token.Type == OathType.HOTP || token.Type == OathType.BRIROTRO)
                 {
-                    if (x.AllowNewOtp)
+                    if (token.AllowNewOtp)
                     {
-                        x.Otp = OATHUtilities.CalculateOATH(x.OathSettings);
+                        token.Otp = OATHUtilities.CalculateOATH(token.OathSettings);
                         ConfigurationStatic.Instance.Authenticators = ((TokenViewModel) BindingContext).Items;
                     }
                 }
 
                 // Spaces are removed so the copied code can be pasted as one unbroken string.
-                await Clipboard.SetTextAsync(x.Otp.Replace(" ", ""));
+                await Clipboard.SetTextAsync(token.Otp.Replace(" ", ""));
                 DependencyService.Get<IMessage>().ShortAlert(PsStrings.AlertMessageCopy);
             }
             catch (Exception exception)
@@ -207,8 +207,8 @@ namespace JalmeRix.Legacy
 
         private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
-            // Tapping the dot bar goes to the menu page with index 2.
-            await ((MainPage) Application.Current.MainPage).NavigateFromMenu(2);
+            // Tapping the dot bar goes to the inbox page.
+            await ((MainPage) Application.Current.MainPage).NavigateFromMenu(PSPage.PSPush);
         }
 
         private class TokenViewModel

@@ -140,7 +140,7 @@ namespace JalmeRix.Util
 
                     if (string.IsNullOrEmpty(oath))
                     {
-                        return new Reply { Code = 5 };
+                        return new Reply { Code = AuthenticationReplyCode.ERROR };
                     }
 
                     PsLog.Instance.WriteLine($"Command: {command}, Counter: {counter}, Version: {version}");
@@ -157,10 +157,10 @@ namespace JalmeRix.Util
                         };
 
 
-                        string responseError = JsonConvert.SerializeObject(request);
+                        string requestJson = JsonConvert.SerializeObject(request);
 
                         response = await Request(ConfigurationStatic.Instance.Login.Url,
-                        new StringContent(responseError, System.Text.Encoding.UTF8, "application/json"));
+                        new StringContent(requestJson, System.Text.Encoding.UTF8, "application/json"));
 
                     }
                     else
@@ -183,17 +183,17 @@ namespace JalmeRix.Util
 
                         sw.Stop();
                         PsLog.Instance.AppendLine($"Request Web Error, Command: {command}, {sw.Elapsed.TotalSeconds} seconds.");
-                        return new Reply { Code = 5 };
+                        return new Reply { Code = AuthenticationReplyCode.ERROR };
                     }
 
                     Reply reply = JsonConvert.DeserializeObject<Reply>(response.result);
 
-                    if (reply.Code == 5)
+                    if (reply.Code == AuthenticationReplyCode.ERROR)
                     {
                         sw.Stop();
                         PsLog.Instance.AppendLine($"Request Reject, Command: {command}: {sw.Elapsed.TotalSeconds} seconds.");
                         PsLog.Instance.Flush();
-                        return new Reply { Code = 5, EventCode = 0 };
+                        return new Reply { Code = AuthenticationReplyCode.ERROR, EventCode = 0 };
                     }
 
                     if (reply.EventCode == 9475)
@@ -227,7 +227,7 @@ namespace JalmeRix.Util
 
             PsLog.Instance.Flush();
 
-            return new Reply { Code = 5 };
+            return new Reply { Code = AuthenticationReplyCode.ERROR };
         }
         #endregion
 
@@ -262,10 +262,10 @@ namespace JalmeRix.Util
                             Password = oath
                         };
 
-                        string responseError = JsonConvert.SerializeObject(request);
+                        string requestJson = JsonConvert.SerializeObject(request);
 
                         response = await Request(ConfigurationStatic.Instance.Login.Url,
-                        new StringContent(responseError, System.Text.Encoding.UTF8, "application/json"));
+                        new StringContent(requestJson, System.Text.Encoding.UTF8, "application/json"));
 
 
                         if (response.status == WebExceptionStatus.Success && string.IsNullOrEmpty(response.result))
@@ -369,7 +369,7 @@ namespace JalmeRix.Util
                     PsLog.Instance.AppendLine($"Register Push - Code: {reply.Code}");
 
 
-                    if (reply.Code == 1)
+                    if (reply.Code == AuthenticationReplyCode.ACCEPT)
                     {
                         ConfigurationStatic.Instance.AppSettings.IsNewToken = false;
 

@@ -118,11 +118,11 @@ namespace JalmeRix.View
                 {
                     var reply = JsonConvert.DeserializeObject<AuthenticationReply>(result.Item2);
                     PsLog.Instance.WriteLine($"Code: {reply.Code}, EventCode: {reply.EventCode}, Msg: {reply.Message}");
-                    if (reply.Code == 2)
+                    if (reply.Code == AuthenticationReplyCode.CHALLENGE)
                     {
-                        // Event code 8456 marks an existing user; any other event code with Code 2
+                        // Event code 8456 marks an existing user; any other event code with a challenge
                         // is treated as a new enrollment.
-                        bool isNewUser = reply.EventCode == 8456 ? false : true;
+                        bool isNewUser = reply.EventCode != 8456;
                         int tokenType = 2;
                         if (reply.Properties != null)
                         {

@@ -135,12 +135,12 @@ namespace JalmeRix.View
                 }
                 var reply = JsonConvert.DeserializeObject<AuthenticationReply>(result.Item2);
                 PsLog.Instance.AppendLine(String.Format("Code: {0}, EventCode: {1}, Msg: {2}", reply.Code, reply.EventCode, reply.Message));
-                if (reply.Code == 2)
+                if (reply.Code == AuthenticationReplyCode.CHALLENGE)
                 {
                     _sessionId = reply.SessionId;
                     // Event 9492 carries the complexity patterns and moves to the new-password
                     // prompt. Event 9493 moves to the confirmation prompt. Any other event with
-                    // Code 2 moves to the one-time-code prompt.
+                    // a challenge moves to the one-time-code prompt.
                     if (reply.EventCode == 9492)
                     {
 
@@ -179,7 +179,7 @@ namespace JalmeRix.View
                         Password.Focus();
                     }
                 }
-                else if (reply.Code == 1 || reply.EventCode == 9984)
+                else if (reply.Code == AuthenticationReplyCode.ACCEPT || reply.EventCode == 9984)
                 {
                     string token = "";
                     _sessionId = "";
@@ -258,7 +258,7 @@ namespace JalmeRix.View
         private void UpdateText()
         {
             // The reply label is shown only when it has text, so clearing the text also hides it.
-            ReplyMessage.IsVisible = string.IsNullOrEmpty(ReplyMessage.Text) ? false : true;
+            ReplyMessage.IsVisible = !string.IsNullOrEmpty(ReplyMessage.Text);
             switch (_step)
             {
                 case 0:
@@ -304,21 +304,21 @@ namespace JalmeRix.View
             AuthenticationReply r = new AuthenticationReply();
             if (_step == 0)
             {
-                r.Code = 2;
+                r.Code = AuthenticationReplyCode.CHALLENGE;
             }
             if (_step == 1)
             {
-                r.Code = 2;
+                r.Code = AuthenticationReplyCode.CHALLENGE;
                 r.EventCode = 9492;
             }
             if (_step == 2)
             {
-                r.Code = 2;
+                r.Code = AuthenticationReplyCode.CHALLENGE;
                 r.EventCode = 9493;
             }
             if (_step == 3)
             {
-                r.Code = 4;
+                r.Code = AuthenticationReplyCode.REJECT;
                 r.EventCode = 9984;
             }
 
