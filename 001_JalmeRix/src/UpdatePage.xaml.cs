@@ -46,13 +46,13 @@ namespace JalmeRix
                     updateLabel.Text = PsStrings.TextUpdateUnavailable;
                     return;
                 }
-                var HasUpdate = await Utils.GetConfiguration(version, false);
+                var hasUpdate = await Utils.GetConfiguration(version, false);
                 // Push registration runs only after the configuration fetch has finished, whatever
                 // its result.
                 await Utils.RegisterPush(version, true);
                 loading.IsRunning = false;
                 loading.IsVisible = false;
-                if (HasUpdate)
+                if (hasUpdate)
                 {
                     updateLabel.Text = PsStrings.Updated;
                 }
@@ -64,9 +64,9 @@ namespace JalmeRix
                 testLabel.Text = PsStrings.TextServerUrl + " " + ConfigurationStatic.Instance.Login.Url;
 
             }
-            catch(Exception i)
+            catch(Exception ex)
             {
-                PsLog.Instance.WriteLine("Update - Switch_Toggled - " + i.Message);
+                PsLog.Instance.WriteLine("Update - Switch_Toggled - " + ex.Message);
             }
         }
     }

@@ -65,7 +65,7 @@ namespace JalmeRix.Auth
                     Array.Copy(userData, 1, counter, 0, counter.Length);
 
                     Secret = secret;
-                    Counter = BitConverter.ToInt64(counter, 0); ;
+                    Counter = BitConverter.ToInt64(counter, 0);
                     TruncationOffset = userData[9];
                     CodeDigits = userData[10];
                     AddChecksum = userData[11] == 1;

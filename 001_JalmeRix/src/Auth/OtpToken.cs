@@ -40,11 +40,9 @@ namespace JalmeRix.Auth
             get { return _otp; }
             set
             {
-                string temp = value;
-                int i = temp.Length;
                 // Splits the code at its midpoint with a space, the longer half last: "12345678"
                 // becomes "1234 5678" and "1234567" becomes "123 4567". A null value throws here.
-                _otp = temp.Insert(i / 2, " ");
+                _otp = value.Insert(value.Length / 2, " ");
                 OnPropertyChanged("Otp");
             }
         }
@@ -72,14 +70,14 @@ namespace JalmeRix.Auth
         {
             get
             {
-                long _now = DateTime.UtcNow.Ticks;
+                long now = DateTime.UtcNow.Ticks;
                 if (_expire == 0)
                 {
-                    _expire = _now;
+                    _expire = now;
                     return true;
                 }
 
-                if (_expire < _now)
+                if (_expire < now)
                 {
                     _expire = DateTime.UtcNow.AddSeconds(5).Ticks;
                     return true;

@@ -180,9 +180,8 @@ namespace JalmeRix.View
                     ToolbarItems.Add(Options);
                     break;
                 case 2:
-                    var view_ = Items[index] as InboxView;
                     Title = PsStrings.TitleNotificationsPage;
-                    view_.OnAppearing();
+                    (Items[index] as InboxView).OnAppearing();
                     ToolbarItems.Add(ClearItem);
                     break;
                 default:

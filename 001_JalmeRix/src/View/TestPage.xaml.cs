@@ -91,9 +91,9 @@ namespace JalmeRix.View
 				return false;
 			}
 
-			for (Int32 I = 0; I < arr1.Length; I++)
+			for (Int32 i = 0; i < arr1.Length; i++)
 			{
-				if (arr1[I] != arr2[I])
+				if (arr1[i] != arr2[i])
 				{
 					return false;
 				}
