@@ -52,8 +52,8 @@ namespace JalmeRix.Droid
                     PsLog.Instance.AppendLine("LinkActivity - New otp token added " + otpToken.Title);
                     ConfigurationStatic.Instance.Authenticators.Add(otpToken);
                     ConfigurationStatic.Instance.Save(ConfigKey.Authenticator);
-                    ConfigurationStatic.Instance.AppSettings.CurrentPage = 1;
-                    ((MainPage)Xamarin.Forms.Application.Current.MainPage).Navigate(1, true);
+                    ConfigurationStatic.Instance.AppSettings.CurrentPage = PSPage.PSAuthenticator;
+                    ((MainPage)Xamarin.Forms.Application.Current.MainPage).Navigate(PSPage.PSAuthenticator, true);
                 }
             }
             else
@@ -73,13 +73,13 @@ namespace JalmeRix.Droid
                         PsLog.Instance.AppendLine("LinkActivity - Login account by link accepted.");
                         ((MenuPage)((MainPage)Xamarin.Forms.Application.Current.MainPage).Flyout).UpdateMenu();
 
-                        ConfigurationStatic.Instance.AppSettings.CurrentPage = 0;
-                        ((MainPage)Xamarin.Forms.Application.Current.MainPage).Navigate(0, true);
+                        ConfigurationStatic.Instance.AppSettings.CurrentPage = PSPage.PSLogin;
+                        ((MainPage)Xamarin.Forms.Application.Current.MainPage).Navigate(PSPage.PSLogin, true);
                     }
                     else
                     {
                         PsLog.Instance.AppendLine("LinkActivity - Login account by link failed.");
-                        ((MainPage)Xamarin.Forms.Application.Current.MainPage).Navigate(3, true);
+                        ((MainPage)Xamarin.Forms.Application.Current.MainPage).Navigate(PSPage.PSLogout, true);
                     }
                 }
                 else

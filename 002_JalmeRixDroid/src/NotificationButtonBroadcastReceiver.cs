@@ -1,6 +1,7 @@
 using Android.Content;
 using Android.OS;
 using Android.App;
+using JalmeRix.Droid.Constants;
 using JalmeRix.Droid.Services;
 
 namespace JalmeRix.Droid
@@ -22,8 +23,8 @@ namespace JalmeRix.Droid
             PersistableBundle bundle = new PersistableBundle();
             bundle.PutString("action", intent.Action);
             bundle.PutString("state", intent.GetStringExtra("state"));
-            // Job id 0 means a new tap replaces any pending job that was not yet run.
-            Android.App.Job.JobInfo jobInfo = JobHelper.CreateJobBuilder<PushJob>(context, 0)
+            // One push job id means a new tap replaces any pending job that was not yet run.
+            Android.App.Job.JobInfo jobInfo = JobHelper.CreateJobBuilder<PushJob>(context, (int)JobIds.Push)
                 .SetMinimumLatency(1).SetOverrideDeadline(5000)
                 .SetRequiredNetworkType(Android.App.Job.NetworkType.Any)
                 .SetExtras(bundle)

@@ -100,13 +100,13 @@ namespace JalmeRix.Droid
                 // Default/Notification tabpage page.
                 if (Type == "0")
                 {
-                    ConfigurationStatic.Instance.AppSettings.CurrentPage = 0;
+                    ConfigurationStatic.Instance.AppSettings.CurrentPage = PSPage.PSLogin;
                 }
-                // Type "1" opens tab 2 and stores the message, newest first, in the persisted
+                // Type "1" opens the inbox tab and stores the message, newest first, in the persisted
                 // inbox.
                 if (Type == "1")
                 {
-                    ConfigurationStatic.Instance.AppSettings.CurrentPage = 2;
+                    ConfigurationStatic.Instance.AppSettings.CurrentPage = PSPage.PSPush;
                     // Save Message item to Inbox.
                     PsLog.Instance.AppendLine("Save notification message to inbox.");
                     ConfigurationStatic.Instance.Messages.Insert(0, new NotificationMessage()
@@ -132,7 +132,7 @@ namespace JalmeRix.Droid
             intent.AddFlags(ActivityFlags.ClearTop);
             // OneShot lets the tap-to-open intent be used only once.
             var pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot);
-            var MessageManager = (NotificationManager)GetSystemService(Context.NotificationService);
+            var notificationManager = (NotificationManager)GetSystemService(Context.NotificationService);
             Notification.Builder builder;
             if (Build.VERSION.SdkInt < BuildVersionCodes.O)
             {
@@ -197,11 +197,11 @@ namespace JalmeRix.Droid
                 notificationChannel.SetSound(RingtoneManager.GetDefaultUri(RingtoneType.Notification), Notification.AudioAttributesDefault);
                 // Creating an existing channel again does not change its importance, so later
                 // changes to these settings do not reach devices that already have it.
-                MessageManager.CreateNotificationChannel(notificationChannel);
+                notificationManager.CreateNotificationChannel(notificationChannel);
             }
             // Fixed id 0 means each new message replaces the previous notification, and the
             // receiver cancels it by that id.
-            MessageManager.Notify(0, builder.Build());
+            notificationManager.Notify(0, builder.Build());
         }
     }
 }

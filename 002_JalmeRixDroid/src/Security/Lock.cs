@@ -22,19 +22,19 @@ namespace JalmeRix.Droid.Security
             bool isKeyguardSecure = false;
 
             // KeyguardManager.isDeviceSecure was added in M
-            if (!isKeyguardSecure && (int)Build.VERSION.SdkInt >= 23) // Build.VERSION_CODES.M
+            if (!isKeyguardSecure && Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 isKeyguardSecure = keyguardManager.IsDeviceSecure;
             }
 
             // KeyguardManager.isKeyguardSecure was added in JB (level 16)
-            if (!isKeyguardSecure && (int)Build.VERSION.SdkInt >= 16) //Build.VERSION_CODES.JELLY_BEAN
+            if (!isKeyguardSecure && Build.VERSION.SdkInt >= BuildVersionCodes.JellyBean)
             {
                 isKeyguardSecure = keyguardManager.IsKeyguardSecure;
             }
 
             // Below API 23, a set lock pattern also counts as a secure lock screen.
-            if ((int)Build.VERSION.SdkInt < 23)   //Build.VERSION_CODES.M)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 string lockPatternEnable = "lock_pattern_autolock";
 
