@@ -155,18 +155,6 @@ namespace Android.Graphics
         public byte G { get; }
         public byte B { get; }
         public byte A { get; }
-
-        public static Color Transparent => new Color(0, 0, 0, 0);
-    }
-}
-
-namespace Android.Graphics.Drawables
-{
-    public class GradientDrawable
-    {
-        public Android.Graphics.Color Color { get; private set; }
-
-        public void SetColor(Android.Graphics.Color color) => Color = color;
     }
 }
 

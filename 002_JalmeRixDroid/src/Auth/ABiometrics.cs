@@ -26,7 +26,7 @@ namespace JalmeRix.Droid.Auth
                 // missed.
                 var activityResultListener = new ActivityResultListener(ma);
 
-                (ma as Activity).StartActivityForResult(intent, SMARTLOCK_REQUEST_CODE);
+                ma.StartActivityForResult(intent, SMARTLOCK_REQUEST_CODE);
 
                 if (await activityResultListener.Task)
                 {

@@ -10,7 +10,7 @@ namespace JalmeRix.Droid.Other
         /// </summary>
         public void CloseApplication()
         {
-            (MainActivity.Instance as Activity).FinishAffinity();
+            MainActivity.Instance.FinishAffinity();
         }
     }
 }

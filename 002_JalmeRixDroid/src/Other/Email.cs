@@ -15,8 +15,8 @@ namespace JalmeRix.Droid.Other
         {
             try
             {
-                File dir = new File(global::Android.App.Application.Context.GetExternalFilesDir(null), "log.txt");
-                return dir.AbsolutePath;
+                File file = new File(global::Android.App.Application.Context.GetExternalFilesDir(null), "log.txt");
+                return file.AbsolutePath;
             }
             catch (System.Exception)
             {
@@ -28,8 +28,8 @@ namespace JalmeRix.Droid.Other
         {
             try
             {
-                File dir = new File(global::Android.App.Application.Context.GetExternalFilesDir(null), "log.txt");
-                return dir.AbsolutePath;
+                File file = new File(global::Android.App.Application.Context.GetExternalFilesDir(null), "log.txt");
+                return file.AbsolutePath;
             }
             catch (System.Exception)
             {

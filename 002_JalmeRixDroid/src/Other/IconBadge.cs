@@ -1,4 +1,3 @@
-using Android.Graphics.Drawables;
 using Android.Content;
 
 [assembly: Xamarin.Forms.Dependency(typeof(JalmeRix.Droid.Other.IconBadge))]

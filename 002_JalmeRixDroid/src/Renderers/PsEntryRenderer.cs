@@ -1,6 +1,5 @@
 using Android.Content;
 using Android.Graphics;
-using Android.Graphics.Drawables;
 using Android.Runtime;
 using Android.Views;
 using Xamarin.Forms;
@@ -26,10 +25,6 @@ namespace JalmeRix.Droid.Renderers
 
             if (Control != null)
             {
-                // This drawable is built but never assigned, so the control background keeps its
-                // tint-only change.
-                var gd = new GradientDrawable();
-                gd.SetColor(Android.Graphics.Color.Transparent);
                 Control.BackgroundTintList = Android.Content.Res.ColorStateList.ValueOf(new Android.Graphics.Color(0, 71, 187));
             }
         }

@@ -12,8 +12,7 @@ namespace JalmeRix.Droid.Services
         public static Android.App.Job.JobInfo.Builder CreateJobBuilder<T>(this Context context, int jobId)
             where T: Android.App.Job.JobService
         {
-            Class ccc = Class.FromType(typeof(T));
-            var cmpName = new ComponentName(context, ccc);
+            var cmpName = new ComponentName(context, Class.FromType(typeof(T)));
             return new Android.App.Job.JobInfo.Builder(jobId, cmpName);
         }
     }
