@@ -335,8 +335,8 @@ namespace JalmeRix.Auth
                 TimeBasedOathSettings settings = new TimeBasedOathSettings();
                 // EpochTimestep steps of SecondsPerTimestep from 0001-01-01 reach RFC 6238's T0, the
                 // Unix epoch.
-                DateTime EpochStart = new DateTime(0, DateTimeKind.Utc).AddSeconds((double)(settings.EpochTimestep * settings.SecondsPerTimestep));
-                long nbOfSteps = (long)(whenUtc - EpochStart).TotalSeconds / (long)settings.SecondsPerTimestep;
+                DateTime EpochStart = new DateTime(0, DateTimeKind.Utc).AddSeconds(settings.EpochTimestep * settings.SecondsPerTimestep);
+                long nbOfSteps = (long)(whenUtc - EpochStart).TotalSeconds / settings.SecondsPerTimestep;
                 return hotp.GenerateOTP(oath.Secret, nbOfSteps, oath.CodeDigits, oath.AddChecksum, oath.TruncationOffset);
             }
             catch (Exception e)
