@@ -27,11 +27,11 @@ namespace JalmeRix.Droid.Services
                 // Missing extras fall back to "IGNORE", which sends nothing but still finishes the
                 // job.
                 string action = job.Extras.GetString("action", "IGNORE");
-                string jsonServiceProvider = job.Extras.GetString("state", "");
+                string state = job.Extras.GetString("state", "");
 
                 if (action == "YES" || action == "NO")
                 {
-                    var reply = await JalmeRix.Util.Utils.RequestWithAuth(action, jsonServiceProvider, "", "", JalmeRix.Config.ConfigurationStatic.Instance.AppSettings.Version, (Xamarin.Essentials.Location)null);
+                    var reply = await JalmeRix.Util.Utils.RequestWithAuth(action, state, "", "", JalmeRix.Config.ConfigurationStatic.Instance.AppSettings.Version, null);
                     Service.PsLog.Instance.WriteLine($"Push response done, command: {action}, reply: {reply.Code}");
                 }
 
