@@ -158,8 +158,9 @@ namespace JalmeRix
                                     return;
                                 }
 
-                                // A new challenge carries a request to show. Expire is pushed forward
-                                // so a header tap does not restart polling while the user is deciding.
+                                // A new challenge carries a request to show. Expire is pushed
+                                // forward so a header tap does not restart polling while the user is
+                                // deciding.
                                 if (reply.Code == (int)ConnectorReply.NewChallenge)
                                 {
                                     Expire = DateTime.UtcNow.AddSeconds(ConfigurationStatic.Instance.Login.Timeout);
@@ -191,8 +192,8 @@ namespace JalmeRix
                                 }
                                 else if (reply.Code == (int)ConnectorReply.Timeout)
                                 {
-                                    // A timeout keeps polling at the configured interval; any other
-                                    // code ends the chain with the view left pending.
+                                    // A timeout keeps polling at the configured interval; any
+                                    // other code ends the chain with the view left pending.
                                     OnStart(ConfigurationStatic.Instance.Login.Polling, id, version);
                                 }
                             }));

@@ -102,8 +102,8 @@ namespace JalmeRix.Droid
                 {
                     ConfigurationStatic.Instance.AppSettings.CurrentPage = PSPage.PSLogin;
                 }
-                // Type "1" opens the inbox tab and stores the message, newest first, in the persisted
-                // inbox.
+                // Type "1" opens the inbox tab and stores the message, newest first, in the
+                // persisted inbox.
                 if (Type == "1")
                 {
                     ConfigurationStatic.Instance.AppSettings.CurrentPage = PSPage.PSPush;

@@ -120,8 +120,8 @@ namespace JalmeRix.View
                     PsLog.Instance.WriteLine($"Code: {reply.Code}, EventCode: {reply.EventCode}, Msg: {reply.Message}");
                     if (reply.Code == AuthenticationReplyCode.CHALLENGE)
                     {
-                        // Event code 8456 marks an existing user; any other event code with a challenge
-                        // is treated as a new enrollment.
+                        // Event code 8456 marks an existing user; any other event code with a
+                        // challenge is treated as a new enrollment.
                         bool isNewUser = reply.EventCode != 8456;
                         int tokenType = 2;
                         if (reply.Properties != null)
